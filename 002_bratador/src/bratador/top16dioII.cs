@@ -194,7 +194,7 @@ namespace bratador
                     return -4;
                 }
                 IntPtr szrespair = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
-                b = FTDI_MM232.FT_Read(Handle, (void*)szrespair, 5, &lpdwAmountWritten);
+                b = FTDI_MM232.FT_Read(Handle, (void*)szrespair, 6, &lpdwAmountWritten);
                 s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szrespair, (int)lpdwAmountWritten);
                 System.Runtime.InteropServices.Marshal.FreeCoTaskMem(szrespair);
                 if (b != FTDI_MM232.FT_OK)
@@ -374,7 +374,7 @@ namespace bratador
                     mut.ReleaseMutex();
                     return -4;
                 }
-                // The reply is read as 4 bytes here, unlike the 5 or 6 bytes used elsewhere.
+                // The reply is read as 4 bytes here, unlike the 6 or 10 bytes used elsewhere.
                 if (lpdwAmountWritten >= 4)
                 {
                     if (s[0] != '>')
