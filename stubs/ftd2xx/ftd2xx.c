@@ -14,7 +14,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <stddef.h>
 #include <dirent.h>
 
 #define FT_OK 0
@@ -43,10 +42,15 @@ static port ports[64];
 static char listed[64][64];
 static unsigned nlisted;
 
-static void path(char *p, const char *serial)
+static const char *folder(void)
 {
     const char *dir = getenv("FTD2XX_BOARDS");
-    snprintf(p, 512, "%s/%s", dir ? dir : ".", serial);
+    return dir ? dir : ".";
+}
+
+static void path(char *p, const char *serial)
+{
+    snprintf(p, 512, "%s/%s", folder(), serial);
 }
 
 static int load(const char *serial, board *b)
@@ -118,24 +122,21 @@ static int notdot(const struct dirent *e) { return e->d_name[0] != '.'; }
 unsigned FT_ListDevices(void *arg1, void *arg2, unsigned flags)
 {
     struct dirent **names;
-    const char *dir = getenv("FTD2XX_BOARDS");
     if (!(flags & 0x80000000u)) return FT_INVALID_PARAMETER;
-    int n = scandir(dir ? dir : ".", &names, notdot, alphasort);
-    if (n < 0) n = 0;
+    int n = scandir(folder(), &names, notdot, alphasort);
     nlisted = 0;
     for (int i = 0; i < n; i++) {
         if (nlisted < 64) snprintf(listed[nlisted++], 64, "%s", names[i]->d_name);
         free(names[i]);
     }
-    if (n) free(names);
+    if (n >= 0) free(names);
     *(unsigned *)arg1 = nlisted;
     return FT_OK;
 }
 
 unsigned FT_CreateDeviceInfoList(unsigned *num)
 {
-    unsigned n;
-    return FT_ListDevices(num ? num : &n, 0, 0x80000000u);
+    return FT_ListDevices(num, 0, 0x80000000u);
 }
 
 unsigned FT_GetDeviceInfoDetail(unsigned i, unsigned *flags, unsigned *type, unsigned *id,
