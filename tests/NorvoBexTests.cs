@@ -38,11 +38,13 @@ namespace Boards.Tests
             byte[] block = new byte[104];
             BitConverter.GetBytes((ushort)0x0403).CopyTo(block, 12);
             BitConverter.GetBytes((ushort)90).CopyTo(block, 48);
-            Boards.Attach(relay1.Concat(new[] { "manufacturer=BRATADOR", "eeprom=" + Convert.ToHexString(block) }).ToArray());
+            // A description longer than 40 characters comes back whole.
+            string description = "BRATADOR USB RELAY 8 CHANNEL BOARD, WORKSHOP SPARE";
+            Boards.Attach(new[] { "R1", "description=" + description, "manufacturer=BRATADOR", "eeprom=" + Convert.ToHexString(block) });
 
             Assert.Equal(0, NorvoBex.NorvoBex.read_EEPROM("R1"));
             NorvoBex.NorvoBex.ft_program_data ee = NorvoBex.NorvoBex.eEpromData;
-            Assert.Equal(("BRATADOR USB RELAY", "R1", "BRATADOR"), (ee.Description, ee.SerialNumber, ee.Manufacturer));
+            Assert.Equal((description, "R1", "BRATADOR"), (ee.Description, ee.SerialNumber, ee.Manufacturer));
             Assert.Equal((0x0403, 90), (ee.VendorId, ee.MaxPower));
         }
 

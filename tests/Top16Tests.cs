@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using bratador;
 using Xunit;
@@ -50,8 +51,9 @@ namespace Boards.Tests
             AttachOne("outputs=10");
             uint t = top16dio.OpenTOP16DIOBoard("T1"), u = top16dioII.OpenTOP16DIOBoard("U1");
 
-            Assert.Equal(0x91, top16dio.SetOutputs(t, 0x81, 1));
-            Assert.Equal(0x90, top16dio.SetOutputs(t, 0x01, 0));
+            Assert.Equal(0x91, top16dio.SetOutputs(t, 0x81, 0xFF));
+            // Each output under the mask follows its own bit of set.
+            Assert.Equal(0x90, top16dio.SetOutputs(t, 0x81, 0x80));
             Assert.Equal("90", Boards.Value("T1", "outputs"));
             Assert.Equal(-1, top16dioII.SetOutputs(u, 0x9B, 1));
             Assert.Equal(-1, top16dioII.SetOutputs(u, 0x0A, 0));
@@ -97,6 +99,17 @@ namespace Boards.Tests
             Assert.Equal(0x123, top16dio.readAnalogInput(t, 3, 'T'));
             Assert.Equal(-3, top16dio.readAnalogInput(t, 3, 'S'));
             Assert.Equal(8.776, top16dioII.readAnalogInput(u, 3), 3);
+            // The board's '.' is read as the decimal point under a culture that writes ','.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(8.776, top16dioII.readAnalogInput(u, 3), 3);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             top16dio.CloseTop16DIOBoard(t);
             top16dioII.CloseTop16DIOBoard(u);
         }

@@ -170,10 +170,12 @@ namespace NorvoBex
         //***************************************************************************
         public static int read_EEPROM(string deviceSerialNumber)
         {
-            System.Text.StringBuilder Manufacturer = new System.Text.StringBuilder();
-            System.Text.StringBuilder ManufacturerId = new System.Text.StringBuilder();
-            System.Text.StringBuilder Description = new System.Text.StringBuilder();
-            System.Text.StringBuilder SerialNumber = new System.Text.StringBuilder();
+            // Each builder, like each native buffer below, holds the longest string a USB string
+            // descriptor can carry: 126 characters and the terminator.
+            System.Text.StringBuilder Manufacturer = new System.Text.StringBuilder(128);
+            System.Text.StringBuilder ManufacturerId = new System.Text.StringBuilder(128);
+            System.Text.StringBuilder Description = new System.Text.StringBuilder(128);
+            System.Text.StringBuilder SerialNumber = new System.Text.StringBuilder(128);
 
             // Unmanaged layout used for the driver call. The copy in eEpromData is replaced at
             // once, so a failed open leaves it empty and not stale.
@@ -194,12 +196,12 @@ namespace NorvoBex
                 return 1;
             }
 
-            // Each string gets a 40-byte native buffer, and the driver writes through the pointers
-            // stored in the struct. A longer string from the board would overrun its buffer.
-            IntPtr DescriptionPtr = Marshal.AllocCoTaskMem(40);
-            IntPtr ManufacturerPtr = Marshal.AllocCoTaskMem(40);
-            IntPtr ManufacturerIdPtr = Marshal.AllocCoTaskMem(40);
-            IntPtr SerialNumberPtr = Marshal.AllocCoTaskMem(40);
+            // Each string gets a 128-byte native buffer, and the driver writes through the pointers
+            // stored in the struct.
+            IntPtr DescriptionPtr = Marshal.AllocCoTaskMem(128);
+            IntPtr ManufacturerPtr = Marshal.AllocCoTaskMem(128);
+            IntPtr ManufacturerIdPtr = Marshal.AllocCoTaskMem(128);
+            IntPtr SerialNumberPtr = Marshal.AllocCoTaskMem(128);
             IntPtr fptrPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(fptr));
 
             fptr.Description = (char*)DescriptionPtr.ToPointer();
@@ -280,7 +282,7 @@ namespace NorvoBex
             eEpromData.VendorId = fptr.VendorId;
             eEpromData.Version = fptr.Version;
 
-            // The strings come from the StringBuilder arguments and not from the 40-byte buffers.
+            // The strings come from the StringBuilder arguments and not from the 128-byte buffers.
             eEpromData.Description = Description.ToString();
             eEpromData.Manufacturer = Manufacturer.ToString();
             eEpromData.ManufacturerId = ManufacturerId.ToString();
@@ -520,9 +522,10 @@ namespace NorvoBex
             byte bitMode;
             ftStatus = FTDI_MM232.FT_GetBitMode(ftHandle, &bitMode);
 
-            // A failed mode query returns without closing the handle.
+            // A failed mode query closes the handle and returns 1.
             if (ftStatus != FTDI_MM232.FT_OK)
             {
+                FTDI_MM232.FT_Close(ftHandle);
                 return 1;
             }
 
@@ -534,6 +537,7 @@ namespace NorvoBex
                 if (ftStatus != FTDI_MM232.FT_OK)
                 {
                     write("Error setting bit mode, returned = " + ftStatus);
+                    FTDI_MM232.FT_Close(ftHandle);
                     return 2;
                 }
 

@@ -10,6 +10,7 @@
      inputs=, outputs=               TOP16 input and output bytes
      pwmD=, analogN=, voltsN=, countN=  TOP16 duty of output D, count, volts, counter of input N
    Build: gcc -shared -fPIC -o libFTD2XX.dll.so ftd2xx.c */
+#include <ctype.h>
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -198,13 +199,15 @@ static void reply(port *p, const char *fmt, ...)
     if (n > 0 && p->replylen + n < (int)sizeof p->reply) p->replylen += n;
 }
 
-/* One serial command of a TOP16 board, the text between '#' and '\r'. */
+/* One serial command of a TOP16 board, the text between '#' and '\r'. In #VVMM the outputs
+   under mask MM take the bits of VV. */
 static void command(port *p, board *b)
 {
     char *c = p->cmd;
     unsigned d = strtoul((char[]){c[1], 0}, 0, 16), x = strtoul(c + 2, 0, 16);
-    if (p->cmdlen == 4 && (!strncmp(c, "FF", 2) || !strncmp(c, "00", 2))) {
-        b->outputs = c[0] == 'F' ? b->outputs | x : b->outputs & ~x;
+    if (p->cmdlen == 4 && isxdigit(c[0]) && isxdigit(c[1])) {
+        unsigned v = strtoul((char[]){c[0], c[1], 0}, 0, 16);
+        b->outputs = (b->outputs & ~x) | (v & x);
         save(b);
         reply(p, ">%02X%02X\r", b->inputs, b->outputs);
     } else if (p->cmdlen == 4 && !strcmp(c, "SSSS"))
@@ -301,10 +304,10 @@ unsigned FT_EE_ReadEx(unsigned h, program_data *d, char *mfr, char *mfrid, char 
     stored.Manufacturer = d->Manufacturer, stored.ManufacturerId = d->ManufacturerId;
     stored.Description = d->Description, stored.SerialNumber = d->SerialNumber;
     *d = stored;
-    snprintf(d->Manufacturer, 40, "%s", b.mfr), snprintf(mfr, 40, "%s", b.mfr);
-    snprintf(d->ManufacturerId, 40, "%s", b.mfrid), snprintf(mfrid, 40, "%s", b.mfrid);
-    snprintf(d->Description, 40, "%s", b.desc), snprintf(desc, 40, "%s", b.desc);
-    snprintf(d->SerialNumber, 40, "%s", b.serial), snprintf(serial, 40, "%s", b.serial);
+    strcpy(d->Manufacturer, b.mfr), strcpy(mfr, b.mfr);
+    strcpy(d->ManufacturerId, b.mfrid), strcpy(mfrid, b.mfrid);
+    strcpy(d->Description, b.desc), strcpy(desc, b.desc);
+    strcpy(d->SerialNumber, b.serial), strcpy(serial, b.serial);
     return FT_OK;
 }
 

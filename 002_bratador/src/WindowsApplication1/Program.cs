@@ -21,7 +21,7 @@ namespace WindowsApplication1
             foreach (string serial in top16dio.getSerialNumbers())
             {
                 uint handle = top16dio.OpenTOP16DIOBoard(serial);
-                Console.WriteLine(serial + ": outputs " + top16dio.SetOutputs(handle, 0x03, 1) + ", inputs " + top16dio.GetInputs(handle) +
+                Console.WriteLine(serial + ": outputs " + top16dio.SetOutputs(handle, 0x03, 0x03) + ", inputs " + top16dio.GetInputs(handle) +
                     ", analog input 1 " + top16dio.readAnalogInput(handle, 1, 'T') + ", counter 1 " + top16dio.readInputCount(handle, 1));
                 top16dio.CloseTop16DIOBoard(handle);
             }

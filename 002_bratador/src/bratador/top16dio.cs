@@ -165,15 +165,14 @@ namespace bratador
 
             if (set >= 1)
             {
-                // Only the low byte of mask is sent, as two uppercase hex digits; with mask 0xA5
-                // and set 1 the command is "#FFA5\r", six characters, which matches the six bytes
-                // written below.
-                s = string.Format("#FF" + nibbleToHexchar((byte)((mask & 0xf0) >> 4)) + nibbleToHexchar((byte)(mask & 0x0f)) + "\r", "");
+                // The set pattern and then the mask are sent as two uppercase hex digits each; with
+                // mask 0xA5 and set 0x81 the command is "#81A5\r", six characters, which matches
+                // the six bytes written below.
+                s = string.Format("#" + nibbleToHexchar((byte)((set & 0xf0) >> 4)) + nibbleToHexchar((byte)(set & 0x0f)) + nibbleToHexchar((byte)((mask & 0xf0) >> 4)) + nibbleToHexchar((byte)(mask & 0x0f)) + "\r", "");
             }
             else
             {
-                // Any set value of 1 or more selects the "#FF" form, so set works as a flag rather
-                // than as a per-bit pattern.
+                // A set of 0 turns every output under the mask off.
                 s = string.Format("#00" + nibbleToHexchar((byte)((mask & 0xf0) >> 4)) + nibbleToHexchar((byte)(mask & 0x0f)) + "\r", "");
 
             }
@@ -513,9 +512,7 @@ namespace bratador
                 return -3;
             }
 
-            // This command is only four characters long, yet six bytes are written below, so the
-            // two bytes that follow the string's terminator in the unmanaged buffer are sent as
-            // well.
+            // This command is four characters long, and four bytes are written below.
             s = string.Format("#" + gain +
             nibbleToHexchar((byte)input) + "\r");
 
@@ -529,7 +526,7 @@ namespace bratador
                 IntPtr writeBytes = Marshal.StringToCoTaskMemAnsi(s);
 
                 // Do write to check response from controller
-                c = FTDI_MM232.FT_Write(Handle, (void*)writeBytes, 6, &dw);
+                c = FTDI_MM232.FT_Write(Handle, (void*)writeBytes, 4, &dw);
                 Marshal.FreeCoTaskMem(writeBytes);
                 if (c != 0)
                 {
@@ -575,6 +572,12 @@ namespace bratador
                         rval |= hexcharToNibble(cAnsi[3]);
                         rval = rval << 4;
                         rval |= hexcharToNibble(cAnsi[4]);
+
+                        if (rval < 0)
+                        {
+                            //invalid response, try again
+                            tryAgain = true;
+                        }
                     }
                 }
                 else
@@ -625,7 +628,7 @@ namespace bratador
                 return -4;
             }
 
-            // The same four-character command is written as six bytes, as in readAnalogInput.
+            // The same four-character command is written as four bytes, as in readAnalogInput.
             s = string.Format("#I" + nibbleToHexchar((byte)input) + "\r", "");
 
             while (tryAgain && tries > 0)
@@ -637,7 +640,7 @@ namespace bratador
                 IntPtr writeBytes = Marshal.StringToCoTaskMemAnsi(s);
 
                 // Do write to check response from controller
-                c = FTDI_MM232.FT_Write(Handle, (void*)writeBytes, 6, &dw);
+                c = FTDI_MM232.FT_Write(Handle, (void*)writeBytes, 4, &dw);
                 Marshal.FreeCoTaskMem(writeBytes);
                 if (c != 0)
                 {
@@ -682,6 +685,12 @@ namespace bratador
                         rval |= hexcharToNibble(cAnsi[3]);
                         rval = rval << 4;
                         rval |= hexcharToNibble(cAnsi[4]);
+
+                        if (rval < 0)
+                        {
+                            //invalid response, try again
+                            tryAgain = true;
+                        }
                     }
                 }
                 else

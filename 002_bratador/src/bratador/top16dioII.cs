@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Text;
 using NorvoBex;
 using System.Threading;
@@ -468,9 +469,10 @@ namespace bratador
                         resend = true;
                     else
                     {
-                        // Everything after '>' is parsed as a decimal number using the current
-                        // culture's number format.
-                        result = Convert.ToDouble(s.Substring(1));
+                        // Everything after '>' is parsed as a decimal number with a '.' point,
+                        // whatever the current culture; a reply that is no number is resent.
+                        if (!double.TryParse(s.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+                            resend = true;
                     }
                 }
                 else
@@ -527,7 +529,7 @@ namespace bratador
                 resend = false;
                 count--;
                 IntPtr ptrTmp = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(s2);
-                b = FTDI_MM232.FT_Write(Handle, (void*)ptrTmp, 6, &lpdwAmountWritten);
+                b = FTDI_MM232.FT_Write(Handle, (void*)ptrTmp, 4, &lpdwAmountWritten);
                 System.Runtime.InteropServices.Marshal.FreeCoTaskMem(ptrTmp);
                 if (b != FTDI_MM232.FT_OK)
                 {
@@ -550,7 +552,7 @@ namespace bratador
                     else
                     {
                         // Four hex digits after '>' form a 16-bit count. For example, ">1A2F"
-                        // gives 6703. Unlike GetInputs, bad digits are not checked here.
+                        // gives 6703. As in GetInputs, a bad digit forces a resend.
                         e = hexcharToNibble(s[1]);
                         e <<= 4;
                         e |= hexcharToNibble(s[2]);
@@ -558,6 +560,8 @@ namespace bratador
                         e |= hexcharToNibble(s[3]);
                         e <<= 4;
                         e |= hexcharToNibble(s[4]);
+                        if (e < 0)
+                            resend = true;
                     }
                 }
                 else
