@@ -318,10 +318,9 @@ namespace NorvoBex
 
             System.Text.StringBuilder input = new System.Text.StringBuilder(deviceSerialNumber);
 
-            // Literal 1 and 0 here are FT_OPEN_BY_SERIAL_NUMBER and FT_OK.
-            ftStatus = FTDI_MM232.FT_OpenEx(input, 1, &ftHandle);
+            ftStatus = FTDI_MM232.FT_OpenEx(input, FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
 
-            if (ftStatus != 0)
+            if (ftStatus != FTDI_MM232.FT_OK)
             {
                 return 1;
             }

@@ -100,11 +100,11 @@ namespace bratador
 
            StringBuilder serialnumber = new StringBuilder(boardName);
 
-           // Flag 1 opens the device by serial number. A handle of 0 signals failure to the
+           // The device is opened by serial number. A handle of 0 signals failure to the
            // caller, so the handle is only returned on success.
-           Status = FTDI_MM232.FT_OpenEx(serialnumber, 1u, &Handle);
+           Status = FTDI_MM232.FT_OpenEx(serialnumber, FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &Handle);
 
-           if (Status != 0)
+           if (Status != FTDI_MM232.FT_OK)
            {
                //Error Opening Device
                return 0;
@@ -113,12 +113,12 @@ namespace bratador
            // Summing the status codes only tells whether any setup step failed, not which one. The
            // port is set to 8 data bits, 115200 baud and 500 ms read and write timeouts, and its
            // buffers are purged.
-           Status += FTDI_MM232.FT_SetFlowControl(Handle, (ushort)0, '\0', '\0');
-           Status += FTDI_MM232.FT_SetDataCharacteristics(Handle, '\u0008', '\0', '\0');
-           Status += FTDI_MM232.FT_SetBaudRate(Handle, 115200);
+           Status += FTDI_MM232.FT_SetFlowControl(Handle, FTDI_MM232.FT_FLOW_NONE, '\0', '\0');
+           Status += FTDI_MM232.FT_SetDataCharacteristics(Handle, FTDI_MM232.FT_BITS_8, FTDI_MM232.FT_STOP_BITS_1, FTDI_MM232.FT_PARITY_NONE);
+           Status += FTDI_MM232.FT_SetBaudRate(Handle, FTDI_MM232.FT_BAUD_115200);
            Status += FTDI_MM232.FT_SetTimeouts(Handle, 1000 / 2, 1000 / 2);
-           Status += FTDI_MM232.FT_Purge(Handle, 3u);
-           if (Status != 0)
+           Status += FTDI_MM232.FT_Purge(Handle, FTDI_MM232.FT_PURGE_TX | FTDI_MM232.FT_PURGE_RX);
+           if (Status != FTDI_MM232.FT_OK)
            {
                // The handle is closed here so that a partly configured device is not left open.
                FTDI_MM232.FT_Close(Handle);
@@ -194,7 +194,7 @@ namespace bratador
                 // The unmanaged copy is freed before the status check, so it is not leaked when
                 // the write fails.
                 Marshal.FreeCoTaskMem(writeBytes);
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -213,7 +213,7 @@ namespace bratador
                 Marshal.FreeCoTaskMem(allocationBuffer);
 
                 //check for error on read
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -255,9 +255,9 @@ namespace bratador
 
                 if (tryAgain)
                 {
-                    // Purge mask 3 clears both the receive and the transmit buffers, so a stale
+                    // The purge clears both the receive and the transmit buffers, so a stale
                     // reply from a failed attempt cannot be read as the answer to the next one.
-                    FTDI_MM232.FT_Purge(Handle, 3u);
+                    FTDI_MM232.FT_Purge(Handle, FTDI_MM232.FT_PURGE_TX | FTDI_MM232.FT_PURGE_RX);
                 }
             }
 
@@ -309,7 +309,7 @@ namespace bratador
                 // Do write to check response from controller
                 c = FTDI_MM232.FT_Write(Handle, (void*)writeBytes, 6, &dw);
                 Marshal.FreeCoTaskMem(writeBytes);
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -328,7 +328,7 @@ namespace bratador
                 Marshal.FreeCoTaskMem(allocationBuffer);
 
                 //check for error on read
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -366,7 +366,7 @@ namespace bratador
 
                 if (tryAgain)
                 {
-                    FTDI_MM232.FT_Purge(Handle, 3u);
+                    FTDI_MM232.FT_Purge(Handle, FTDI_MM232.FT_PURGE_TX | FTDI_MM232.FT_PURGE_RX);
                 }
             }
 
@@ -422,7 +422,7 @@ namespace bratador
                 // Do write to check response from controller
                 c = FTDI_MM232.FT_Write(Handle, (void*)writeBytes, 6, &dw);
                 Marshal.FreeCoTaskMem(writeBytes);
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -441,7 +441,7 @@ namespace bratador
                 Marshal.FreeCoTaskMem(allocationBuffer);
 
                 //check for error on read
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -465,7 +465,7 @@ namespace bratador
 
                 if (tryAgain)
                 {
-                    FTDI_MM232.FT_Purge(Handle, 3u);
+                    FTDI_MM232.FT_Purge(Handle, FTDI_MM232.FT_PURGE_TX | FTDI_MM232.FT_PURGE_RX);
                 }
             }
 
@@ -528,7 +528,7 @@ namespace bratador
                 // Do write to check response from controller
                 c = FTDI_MM232.FT_Write(Handle, (void*)writeBytes, 4, &dw);
                 Marshal.FreeCoTaskMem(writeBytes);
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -548,7 +548,7 @@ namespace bratador
                 Marshal.FreeCoTaskMem(allocationBuffer);
 
                 //check for error on read
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -589,7 +589,7 @@ namespace bratador
 
                 if (tryAgain)
                 {
-                    FTDI_MM232.FT_Purge(Handle, 3u);
+                    FTDI_MM232.FT_Purge(Handle, FTDI_MM232.FT_PURGE_TX | FTDI_MM232.FT_PURGE_RX);
                 }
             }
 
@@ -642,7 +642,7 @@ namespace bratador
                 // Do write to check response from controller
                 c = FTDI_MM232.FT_Write(Handle, (void*)writeBytes, 4, &dw);
                 Marshal.FreeCoTaskMem(writeBytes);
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -661,7 +661,7 @@ namespace bratador
                 Marshal.FreeCoTaskMem(allocationBuffer);
 
                 //check for error on read
-                if (c != 0)
+                if (c != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
                     return -4;
@@ -702,7 +702,7 @@ namespace bratador
 
                 if (tryAgain)
                 {
-                    FTDI_MM232.FT_Purge(Handle, 3u);
+                    FTDI_MM232.FT_Purge(Handle, FTDI_MM232.FT_PURGE_TX | FTDI_MM232.FT_PURGE_RX);
                 }
             }
 
@@ -732,9 +732,9 @@ namespace bratador
             UInt32 OldDevHandle;
             StringBuilder descriptionbuffer = new StringBuilder(255);
 
-            // The flag 0x80000000 asks only for the number of devices; the count is then refreshed
+            // FT_LIST_NUMBER_ONLY asks only for the number of devices; the count is then refreshed
             // by FT_CreateDeviceInfoList, which sets the bound for the loop.
-            FTDI_MM232.FT_ListDevices(&originalNumDevices, &newNumDevices, 0x80000000u);
+            FTDI_MM232.FT_ListDevices(&originalNumDevices, &newNumDevices, FTDI_MM232.FT_LIST_NUMBER_ONLY);
 
             write("\n\n\n" + "FTDI Devices = " + originalNumDevices.ToString());
 

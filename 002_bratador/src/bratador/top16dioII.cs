@@ -109,9 +109,9 @@ namespace bratador
                 return 0;
 
             /* additional setup config for COM port */
-            err += FTDI_MM232.FT_SetFlowControl(handle, 0, (char)0, (char)0);
-            err += FTDI_MM232.FT_SetDataCharacteristics(handle, (char)8, (char)0, (char)0);
-            err += FTDI_MM232.FT_SetBaudRate(handle, 115200);
+            err += FTDI_MM232.FT_SetFlowControl(handle, FTDI_MM232.FT_FLOW_NONE, (char)0, (char)0);
+            err += FTDI_MM232.FT_SetDataCharacteristics(handle, FTDI_MM232.FT_BITS_8, FTDI_MM232.FT_STOP_BITS_1, FTDI_MM232.FT_PARITY_NONE);
+            err += FTDI_MM232.FT_SetBaudRate(handle, FTDI_MM232.FT_BAUD_115200);
             // Read and write time out after 500 ms. A board that never answers therefore costs
             // about 1.5 s over the three attempts.
             err += FTDI_MM232.FT_SetTimeouts(handle, 500, 500);
