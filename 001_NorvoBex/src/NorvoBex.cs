@@ -121,7 +121,7 @@ namespace NorvoBex
 
             System.Text.StringBuilder input = new System.Text.StringBuilder(deviceSerialNumber);
 
-            ftStatus = FTDI_MM232.FT_OpenEx(input, (uint)FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
+            ftStatus = FTDI_MM232.FT_OpenEx(input, FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
 
             if (ftStatus != FTDI_MM232.FT_OK)
             {
@@ -148,17 +148,14 @@ namespace NorvoBex
 
             System.Text.StringBuilder input = new System.Text.StringBuilder(deviceSerialNumber);
 
-            // A local copy gives FT_Write a stack address for the single byte.
-            byte bb = b;
-
-            ftStatus = FTDI_MM232.FT_OpenEx(input, (uint)FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
+            ftStatus = FTDI_MM232.FT_OpenEx(input, FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
 
             if (ftStatus != FTDI_MM232.FT_OK)
             {
                 return 1;
             }
 
-            FTDI_MM232.FT_Write(ftHandle, &bb, 1, &ftStatus);
+            FTDI_MM232.FT_Write(ftHandle, &b, 1, &ftStatus);
 
             ftStatus = FTDI_MM232.FT_Close(ftHandle);
 
@@ -189,7 +186,7 @@ namespace NorvoBex
 
             System.Text.StringBuilder input = new System.Text.StringBuilder(deviceSerialNumber);
 
-            ftStatus = FTDI_MM232.FT_OpenEx(input, (uint)FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
+            ftStatus = FTDI_MM232.FT_OpenEx(input, FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
 
             if (ftStatus != FTDI_MM232.FT_OK)
             {
@@ -438,7 +435,7 @@ namespace NorvoBex
 
             byte b = 0;
 
-            ftStatus = FTDI_MM232.FT_OpenEx(input, (uint)FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
+            ftStatus = FTDI_MM232.FT_OpenEx(input, FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
 
             if (ftStatus != FTDI_MM232.FT_OK)
             {
@@ -510,7 +507,7 @@ namespace NorvoBex
             // b is reused for the first-time pattern and for the read-modify-write byte.
             byte b = 0;
 
-            ftStatus = FTDI_MM232.FT_OpenEx(input, (uint)FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
+            ftStatus = FTDI_MM232.FT_OpenEx(input, FTDI_MM232.FT_OPEN_BY_SERIAL_NUMBER, &ftHandle);
 
             if (ftStatus != FTDI_MM232.FT_OK)
             {

@@ -617,7 +617,7 @@ namespace bratador
             serialNumbers.Clear();
             for (index = 0; index < numDevs; index++)
             {
-                FTDI_MM232.FT_GetDeviceInfoDetail((UInt32)index, &flags, &type, &id, &locId, 
+                FTDI_MM232.FT_GetDeviceInfoDetail(index, &flags, &type, &id, &locId, 
                     s1, s2, &handle);
 
 
