@@ -293,8 +293,7 @@ namespace bratador
             string s = "";
 
 
-            // This command is exactly six bytes, which is the fixed length every FT_Write in this
-            // class sends.
+            // This command is exactly six bytes, the length written below.
             s = "#SSSS\r";
 
 
