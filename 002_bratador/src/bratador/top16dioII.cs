@@ -194,10 +194,10 @@ namespace bratador
                     mut.ReleaseMutex();
                     return -4;
                 }
-                IntPtr szrespair = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
-                b = FTDI_MM232.FT_Read(Handle, (void*)szrespair, 6, &lpdwAmountWritten);
-                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szrespair, (int)lpdwAmountWritten);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(szrespair);
+                IntPtr replyBuffer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
+                b = FTDI_MM232.FT_Read(Handle, (void*)replyBuffer, 6, &lpdwAmountWritten);
+                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(replyBuffer, (int)lpdwAmountWritten);
+                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(replyBuffer);
                 if (b != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
@@ -266,10 +266,10 @@ namespace bratador
                     mut.ReleaseMutex();
                     return -4;
                 }
-                IntPtr szrespair = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
-                b = FTDI_MM232.FT_Read(Handle, (void*)szrespair, 6, &lpdwAmountWritten);
-                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szrespair, (int)lpdwAmountWritten);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(szrespair);
+                IntPtr replyBuffer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
+                b = FTDI_MM232.FT_Read(Handle, (void*)replyBuffer, 6, &lpdwAmountWritten);
+                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(replyBuffer, (int)lpdwAmountWritten);
+                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(replyBuffer);
                 if (b != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
@@ -366,10 +366,10 @@ namespace bratador
                     mut.ReleaseMutex();
                     return -4;
                 }
-                IntPtr szrespair = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
-                b = FTDI_MM232.FT_Read(Handle, (void*)szrespair, 4, &lpdwAmountWritten);
-                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szrespair, (int)lpdwAmountWritten);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(szrespair);
+                IntPtr replyBuffer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
+                b = FTDI_MM232.FT_Read(Handle, (void*)replyBuffer, 4, &lpdwAmountWritten);
+                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(replyBuffer, (int)lpdwAmountWritten);
+                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(replyBuffer);
                 if (b != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
@@ -453,10 +453,10 @@ namespace bratador
                     return -4;
                 } 
                 
-                IntPtr szrespair = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
-                b = FTDI_MM232.FT_Read(Handle, (void*)szrespair, 10, &lpdwAmountWritten);
-                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szrespair, (int)lpdwAmountWritten);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(szrespair);
+                IntPtr replyBuffer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
+                b = FTDI_MM232.FT_Read(Handle, (void*)replyBuffer, 10, &lpdwAmountWritten);
+                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(replyBuffer, (int)lpdwAmountWritten);
+                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(replyBuffer);
                 if (b != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
@@ -536,10 +536,10 @@ namespace bratador
                     mut.ReleaseMutex();
                     return -4;
                 }
-                IntPtr szrespair = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
-                b = FTDI_MM232.FT_Read(Handle, (void*)szrespair, 6, &lpdwAmountWritten);
-                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szrespair, (int)lpdwAmountWritten);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(szrespair);
+                IntPtr replyBuffer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(100);
+                b = FTDI_MM232.FT_Read(Handle, (void*)replyBuffer, 6, &lpdwAmountWritten);
+                s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(replyBuffer, (int)lpdwAmountWritten);
+                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(replyBuffer);
                 if (b != FTDI_MM232.FT_OK)
                 {
                     mut.ReleaseMutex();
@@ -592,9 +592,9 @@ namespace bratador
             UInt32 numDevs, index;
             UInt32 flags, type, id, locId;
 
-            StringBuilder s1 = new StringBuilder(255);
+            StringBuilder serialNumber = new StringBuilder(255);
             UInt32 handle;
-            StringBuilder s2 = new StringBuilder(255);
+            StringBuilder description = new StringBuilder(255);
 
 
 
@@ -618,17 +618,17 @@ namespace bratador
             for (index = 0; index < numDevs; index++)
             {
                 FTDI_MM232.FT_GetDeviceInfoDetail(index, &flags, &type, &id, &locId, 
-                    s1, s2, &handle);
+                    serialNumber, description, &handle);
 
 
-                // Only devices whose description is exactly "TOP16II" are kept. s1 holds the
-                // serial number that OpenTOP16DIOBoard later opens by.
-                if (s2.ToString() == "TOP16II")
+                // Only devices whose description is exactly "TOP16II" are kept, by the serial
+                // number that OpenTOP16DIOBoard later opens by.
+                if (description.ToString() == "TOP16II")
                 {
 
-                    write(s2.ToString() + "\t\t" + s1.ToString());
+                    write(description.ToString() + "\t\t" + serialNumber.ToString());
 
-                    serialNumbers.Add(s1.ToString());
+                    serialNumbers.Add(serialNumber.ToString());
                 }
             }
 
